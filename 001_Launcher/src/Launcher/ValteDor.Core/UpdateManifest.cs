@@ -68,7 +68,7 @@ public sealed class UpdateManifest
         [property: JsonPropertyName("sha256")] string Sha256,
         [property: JsonPropertyName("size")] long Size);
 
-    sealed record ManifestFileWire(
+    internal sealed record ManifestFileWire(
         [property: JsonPropertyName("file")] string File,
         [property: JsonPropertyName("sha256")] string Sha256,
         [property: JsonPropertyName("size")] long Size,
