@@ -281,8 +281,8 @@ public partial class MainForm : Form
 
             var result = await GameUpdater.EnsureAsync(
                 http, _settings.ServerBase, manifest, folder,
-                isGameBusy: () => GameProcess.IsRunning(folder),
-                onProgress: p =>
+                isGameRunning: () => GameProcess.IsRunning(folder),
+                progress: p =>
                 {
                     Status(p);
                     if (start is not null) start.Text = p;
@@ -340,7 +340,7 @@ public partial class MainForm : Form
         {
             using var gate = await UpdateGate.AcquireAsync(folder);
             var r = await Task.Run(() => PackReverter.RevertLatest(
-                folder, isGameBusy: () => GameProcess.IsRunning(folder)));
+                folder, isGameRunning: () => GameProcess.IsRunning(folder)));
             Status(UpdateMessages.For(r.Code));
         }
         finally { RefreshRevertButton(); }
