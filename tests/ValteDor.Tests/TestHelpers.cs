@@ -68,9 +68,9 @@ sealed class GameFolder : IDisposable
     public void Dispose() => Directory.Delete(Path, true);
 
     /// <summary>내용으로 만든 manifest 파일 항목과 그 바이트.</summary>
-    public static (ManifestFile File, byte[] Bytes) Item(string install, string text, string file = "pc/pack/x")
+    public static (ManifestFile File, byte[] Bytes) Item(string install, string text)
     {
         byte[] bytes = Encoding.UTF8.GetBytes(text);
-        return (new ManifestFile(file, UpdateDownloader.Sha256OfBytes(bytes), bytes.Length, install), bytes);
+        return (new ManifestFile("pc/pack/x", UpdateDownloader.Sha256OfBytes(bytes), bytes.Length, install), bytes);
     }
 }
