@@ -122,7 +122,9 @@ public partial class MainForm : Form
                 {
                     if (CredentialWriter.IsInsideFolder(folder, oldCred))
                     {
-                        if (File.Exists(oldCred)) File.Delete(oldCred);
+                        // 같은 파일을 다른 모양으로 적은 경로(C:/…, …/. 등)면 방금 쓴 자격 파일이니 지우지 않는다.
+                        if (File.Exists(oldCred) && !string.Equals(Path.GetFullPath(oldCred), Path.GetFullPath(credPath), StringComparison.OrdinalIgnoreCase))
+                            File.Delete(oldCred);
                     }
                     else
                     {
