@@ -54,7 +54,7 @@ partial class MainForm
         _updateButton = new Button { Text = "업데이트 확인", Left = 222, Top = 402, Size = new Size(176, 30), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(44, 62, 47), ForeColor = Color.Ivory, TabIndex = 8 };
         _updateButton.Click += async (_, _) => await DoFolderUpdateAsync();
         var notice = L("", 436, 44);
-        form.Controls.AddRange([tag, close, L("", 59, 24), _idBox, L("", 114, 24), L("", 144, 24), _pwBox, _rememberBox, L("", 241, 24), _folderBox, _folderButton, _loginButton, _statusLabel, _revertButton, _updateButton, notice]);
+        form.Controls.AddRange([tag, close, L("아이디", 59, 24), _idBox, L(KoreanMessages.IdHint, 114, 24), L("비밀번호", 144, 24), _pwBox, _rememberBox, L("게임 폴더", 241, 24), _folderBox, _folderButton, _loginButton, _statusLabel, _revertButton, _updateButton, notice]);
         StartButton = start;
         start.Click += (_, _) => ShowLogin();
         close.Click += (_, _) => { if (_loginButton.Enabled) { layer.Visible = false; start.Visible = true; BackgroundImage = title; AcceptButton = start; start.Focus(); } };
