@@ -18,7 +18,7 @@ public sealed class BepInExState
     public List<BepInExStateFile> Files { get; set; } = new();
 
     public static string StatePath(string gameFolder)
-        => Path.Combine(gameFolder, ".ixmeto-update-backups", "bepinex-state.json");
+        => Path.Combine(gameFolder, UpdatePaths.UpdateBackupDir, UpdatePaths.BepInExStateName);
 
     public void Save(string gameFolder)
     {
@@ -59,7 +59,7 @@ public static class ComponentInstaller
     /// <summary>Whether BepInEx is absent (for quick local detection before server check and downloads/processes when not needed).</summary>
     public static bool NeedsBepInEx(string gameFolder)
     {
-        var dll = UpdatePaths.SafeJoin(gameFolder, "BepInEx/core/BepInEx.dll");
+        var dll = UpdatePaths.SafeJoin(gameFolder, UpdatePaths.BepInExMarker);
         return dll is null || !File.Exists(dll);
     }
 
@@ -87,7 +87,7 @@ public static class ComponentInstaller
     /// <summary>Whether redirect plugin file is missing or different from server SHA (for quick local detection).</summary>
     public static bool NeedsPlugin(string gameFolder, string expectedSha256)
     {
-        var p = UpdatePaths.SafeJoin(gameFolder, "BepInEx/plugins/DurangoServerRedirect.dll");
+        var p = UpdatePaths.SafeJoin(gameFolder, UpdatePaths.PluginInstall);
         if (p is null || !File.Exists(p)) return true;
         try { return !UpdateDownloader.Sha256OfFile(p).Equals(expectedSha256, StringComparison.OrdinalIgnoreCase); }
         catch { return true; }   // Unreadable (locked, etc.) means apply again
@@ -110,7 +110,7 @@ public static class ComponentInstaller
         var manifest = new BackupManifest { GameFolder = gameFolder, CreatedAt = DateTime.Now.ToString("o") };
         try
         {
-            backupDir = UpdateBackup.NewBackupDir(gameFolder, ".ixmeto-update-backups");   // If this throws, files are not changed
+            backupDir = UpdateBackup.NewBackupDir(gameFolder, UpdatePaths.UpdateBackupDir);   // If this throws, files are not changed
             foreach (var e in entries)
             {
                 bool had = File.Exists(e.Target);
@@ -171,7 +171,7 @@ public static class ComponentInstaller
     public static ComponentResult InstallPlugin(string gameFolder, byte[] dllBytes, long expectedSize, string expectedSha256)
     {
         if (GameRunner.FindExe(gameFolder) is null) return new ComponentResult(false, "NO_GAME", null, true);
-        var target = UpdatePaths.SafeJoin(gameFolder, "BepInEx/plugins/DurangoServerRedirect.dll");
+        var target = UpdatePaths.SafeJoin(gameFolder, UpdatePaths.PluginInstall);
         if (target is null) return new ComponentResult(false, "BLOCKED_PATH", null, true);
         if (dllBytes.Length != expectedSize) return new ComponentResult(false, "SIZE_MISMATCH", null, true);
         if (!UpdateDownloader.Sha256OfBytes(dllBytes).Equals(expectedSha256, StringComparison.OrdinalIgnoreCase))
@@ -186,16 +186,16 @@ public static class ComponentInstaller
         var manifest = new BackupManifest { GameFolder = gameFolder, CreatedAt = DateTime.Now.ToString("o") };
         try
         {
-            backupDir = UpdateBackup.NewBackupDir(gameFolder, ".ixmeto-update-backups");
+            backupDir = UpdateBackup.NewBackupDir(gameFolder, UpdatePaths.UpdateBackupDir);
             bool had = File.Exists(target);
             string? oldSha = had ? UpdateDownloader.Sha256OfFile(target) : null;
             if (had)
             {
-                var bp = UpdatePaths.SafeJoin(backupDir, "BepInEx/plugins/DurangoServerRedirect.dll")!;
+                var bp = UpdatePaths.SafeJoin(backupDir, UpdatePaths.PluginInstall)!;
                 Directory.CreateDirectory(Path.GetDirectoryName(bp)!);
                 File.Copy(target, bp, overwrite: true);
             }
-            manifest.Files.Add(new BackupFileEntry(UpdateBackup.ToStored("BepInEx/plugins/DurangoServerRedirect.dll"),
+            manifest.Files.Add(new BackupFileEntry(UpdateBackup.ToStored(UpdatePaths.PluginInstall),
                                                     had, oldSha, expectedSha256.ToLowerInvariant()));
             manifest.Save(backupDir);
 

@@ -94,7 +94,7 @@ public static class GameUpdater
                     }
                 }
                 if (files.Count == 0) return (true, "UPDATE_OK", false);
-                PackInstallResult r = PackInstaller.Install(gameFolder, files, isGameRunning, ".ixmeto-plugin-backups");
+                PackInstallResult r = PackInstaller.Install(gameFolder, files, isGameRunning, UpdatePaths.PluginBackupDir);
                 return (r.Ok, r.Code, r.Ok);
             }));
         }

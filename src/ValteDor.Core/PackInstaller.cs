@@ -30,7 +30,7 @@ public static class PackInstaller
         if ((isGameRunning ?? (() => GameProcess.IsRunning(gameFolder)))()) return Fail("GAME_RUNNING", null);
 
         // BepInEx 코어 확인.
-        var core = UpdatePaths.SafeJoin(gameFolder, "BepInEx/core/BepInEx.dll");
+        var core = UpdatePaths.SafeJoin(gameFolder, UpdatePaths.BepInExMarker);
         if (core == null || !File.Exists(core)) return Fail("NEED_BEPINEX", null);
 
         // 1) 쓰기 루트 밖 경로는 차단하고, 쓰기 전에 모든 파일의 크기·해시를 검증한다.
@@ -63,7 +63,7 @@ public static class PackInstaller
         string? backupDir;
         try
         {
-            backupDir = UpdateBackup.NewBackupDir(gameFolder, backupKind ?? ".ixmeto-appearance-backups");
+            backupDir = UpdateBackup.NewBackupDir(gameFolder, backupKind ?? UpdatePaths.AppearanceBackupDir);
             foreach (var real in actionable)
             {
                 bool had = File.Exists(real.Dst);

@@ -10,13 +10,13 @@ public sealed record PackRevertResult(bool Ok, string Code, string? BackupDir, b
 public static class PackReverter
 {
     public static bool HasBackups(string gameFolder) =>
-        UpdateBackup.LatestBackupDir(gameFolder, ".ixmeto-appearance-backups") != null;
+        UpdateBackup.LatestBackupDir(gameFolder, UpdatePaths.AppearanceBackupDir) != null;
 
     /// <summary>모든 백업 set을 모아 타이틀 설치 경로마다 가장 먼저 나온 set의 원본으로 되돌린다.
     /// 성공하면 백업 set을 모두 지운다.</summary>
     public static PackRevertResult RevertLatest(string gameFolder, Func<bool>? isGameRunning = null)
     {
-        var dirs = UpdateBackup.AllBackupDirs(gameFolder, ".ixmeto-appearance-backups");
+        var dirs = UpdateBackup.AllBackupDirs(gameFolder, UpdatePaths.AppearanceBackupDir);
         if (dirs.Count == 0) return new PackRevertResult(false, "REVERT_NONE", null, true);
         var target = dirs[^1];
         if ((isGameRunning ?? (() => GameProcess.IsRunning(gameFolder)))()) return new PackRevertResult(false, "GAME_RUNNING", target, true);
