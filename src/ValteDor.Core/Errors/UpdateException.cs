@@ -11,7 +11,7 @@ public sealed class UpdateException : Exception
     public UpdateException(string code, string detail, Exception inner) : base(detail, inner) { Code = code; }
 }
 
-/// <summary>한국어 메시지(정본 §18.4).</summary>
+/// <summary>한국어 메시지.</summary>
 public static class UpdateMessages
 {
     private static readonly Dictionary<string, string> Map = new(System.StringComparer.Ordinal)

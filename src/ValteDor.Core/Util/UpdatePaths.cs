@@ -3,7 +3,7 @@ using System.IO;
 
 namespace ValteDor;
 
-/// <summary>경로 3종 분리(정본 §3.3).</summary>
+/// <summary>경로 3종 분리.</summary>
 public static class UpdatePaths
 {
     public const string PluginInstall = "BepInEx/plugins/DurangoServerRedirect.dll";
@@ -21,7 +21,7 @@ public static class UpdatePaths
         "Durango_Data/StreamingAssets/Movie/PC/title.mp4",
     };
 
-    /// <summary>HTTP 매니페스트 URL = {serverBase}/dl/manifest.json (정본 §4.1).</summary>
+    /// <summary>HTTP 매니페스트 URL = {serverBase}/dl/manifest.json.</summary>
     public static string ManifestUrl(string serverBase) => serverBase.TrimEnd('/') + "/dl/manifest.json";
 
     /// <summary>HTTP 파일 URL — Install(title/mods) 기준 상대경로.</summary>
@@ -30,7 +30,7 @@ public static class UpdatePaths
     /// <summary>CDN URL — File(core/common) 기준 상대경로.</summary>
     public static string CdnUrl(string cdnBase, string rel) => cdnBase.TrimEnd('/') + "/" + rel;
 
-    /// <summary>타이틀 설치 화이트리스트인지(정본 §7.4 — 슬래시 정규화 후 OrdinalIgnoreCase).</summary>
+    /// <summary>타이틀 설치 화이트리스트인지(슬래시 정규화 후 OrdinalIgnoreCase).</summary>
     public static bool IsTitleInstallPath(string rel)
     {
         string r = rel.Replace('\\', '/');
@@ -39,7 +39,7 @@ public static class UpdatePaths
         return false;
     }
 
-    /// <summary>gameFolder 아래 경로로 해결 — 탈출 시 null(정본 §7.3).</summary>
+    /// <summary>gameFolder 아래 경로로 해결 — 탈출 시 null.</summary>
     public static string? SafeJoin(string gameFolder, string rel)
     {
         try
