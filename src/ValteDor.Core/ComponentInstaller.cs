@@ -2,7 +2,6 @@ namespace ValteDor;
 
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 /// <summary>Component install result.</summary>

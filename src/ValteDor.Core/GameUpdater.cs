@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace ValteDor;
 
 /// <summary>게임 폴더 하나에 대한 자동 갱신의 한 줄 결과예요. Changed 는 실제로 파일이 바뀐 때만 true.</summary>

@@ -37,7 +37,7 @@ public static class PackInstaller
         var safe = new List<(ManifestFile File, byte[] Bytes, string Dst)>();
         foreach (var (mf, bytes) in items)
         {
-            var dst = UpdatePaths.SafeJoin(gameFolder, mf.Install!);
+            var dst = UpdatePaths.SafeJoin(gameFolder, mf.Install);
             if (dst == null) return Fail("BLOCKED_PATH", null);
             if (bytes.Length != mf.Size) return new PackInstallResult(false, "SIZE_MISMATCH", null, new(), new(), true);
             if (!UpdateDownloader.Sha256OfBytes(bytes).Equals(mf.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -52,7 +52,7 @@ public static class PackInstaller
         {
             if (File.Exists(real.Dst) && UpdateDownloader.Sha256OfFile(real.Dst)
                     .Equals(real.File.Sha256, StringComparison.OrdinalIgnoreCase))
-                skipped.Add(real.File.Install!);
+                skipped.Add(real.File.Install);
             else actionable.Add(real);
         }
         if (actionable.Count == 0)
@@ -70,18 +70,17 @@ public static class PackInstaller
                 string? oldHash = had ? UpdateDownloader.Sha256OfFile(real.Dst) : null;
                 if (had)
                 {
-                    var back = UpdatePaths.SafeJoin(backupDir, real.File.Install!)!;
+                    var back = UpdatePaths.SafeJoin(backupDir, real.File.Install)!;
                     Directory.CreateDirectory(Path.GetDirectoryName(back)!);
                     File.Copy(real.Dst, back, true);
                 }
-                manifest.Files.Add(new BackupFileEntry(UpdateBackup.ToStored(real.File.Install!), had, oldHash, real.File.Sha256));
+                manifest.Files.Add(new BackupFileEntry(UpdateBackup.ToStored(real.File.Install), had, oldHash, real.File.Sha256));
             }
             manifest.Save(backupDir);
         }
         catch (Exception ex)
         {
-            return new PackInstallResult(false, "UPDATE_FAILED", null, new(), skipped, true) with
-            { Code = $"UPDATE_FAILED: 백업 실패 — {ex.Message}" };
+            return new PackInstallResult(false, $"UPDATE_FAILED: 백업 실패 — {ex.Message}", null, new(), skipped, true);
         }
 
         // 4) 원자 쓰기 + 실패 시 Recover.
@@ -95,7 +94,7 @@ public static class PackInstaller
                 UpdateBackup.WriteFileAtomic(real.Dst, real.Bytes);
                 if (!UpdateDownloader.Sha256OfFile(real.Dst).Equals(real.File.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("설치 후 해시가 다릅니다: " + real.File.Install);
-                installed.Add(real.File.Install!);
+                installed.Add(real.File.Install);
             }
             return new PackInstallResult(true, "UPDATE_APPLIED", backupDir, installed, skipped, true);
         }

@@ -39,7 +39,7 @@ public static class UpdateDownloader
     {
         string json = await GetStringAsync(http, manifestUrl, ManifestMaxBytes, ct);
         try { return UpdateManifest.Parse(json); }
-        catch (System.IO.InvalidDataException e)
+        catch (InvalidDataException e)
         {
             throw new UpdateException("BAD_RESPONSE", "manifest 모양이 이상합니다: " + e.Message, e);
         }

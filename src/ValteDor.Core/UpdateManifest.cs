@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

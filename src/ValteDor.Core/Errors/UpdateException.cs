@@ -14,7 +14,7 @@ public sealed class UpdateException : Exception
 /// <summary>한국어 메시지.</summary>
 public static class UpdateMessages
 {
-    private static readonly Dictionary<string, string> Map = new(System.StringComparer.Ordinal)
+    private static readonly Dictionary<string, string> Map = new(StringComparer.Ordinal)
     {
         ["UPDATE_OK"] = "최신 파일입니다.",
         ["UPDATE_APPLIED"] = "새 파일을 적용했습니다.",
