@@ -48,12 +48,12 @@ public static class PackInstaller
         // 2) 교체할 것만 추린다(이미 같은 해시면 백업·쓰기 생략).
         var actionable = new List<(ManifestFile File, byte[] Bytes, string Dst)>();
         var skipped = new List<string>();
-        foreach (var real in safe)
+        foreach (var entry in safe)
         {
-            if (File.Exists(real.Dst) && UpdateDownloader.Sha256OfFile(real.Dst)
-                    .Equals(real.File.Sha256, StringComparison.OrdinalIgnoreCase))
-                skipped.Add(real.File.Install);
-            else actionable.Add(real);
+            if (File.Exists(entry.Dst) && UpdateDownloader.Sha256OfFile(entry.Dst)
+                    .Equals(entry.File.Sha256, StringComparison.OrdinalIgnoreCase))
+                skipped.Add(entry.File.Install);
+            else actionable.Add(entry);
         }
         if (actionable.Count == 0)
             return new PackInstallResult(true, "UPDATE_OK", null, new(), skipped, true);
@@ -64,17 +64,17 @@ public static class PackInstaller
         try
         {
             backupDir = UpdateBackup.NewBackupDir(gameFolder, backupKind ?? UpdatePaths.AppearanceBackupDir);
-            foreach (var real in actionable)
+            foreach (var entry in actionable)
             {
-                bool had = File.Exists(real.Dst);
-                string? oldHash = had ? UpdateDownloader.Sha256OfFile(real.Dst) : null;
+                bool had = File.Exists(entry.Dst);
+                string? oldHash = had ? UpdateDownloader.Sha256OfFile(entry.Dst) : null;
                 if (had)
                 {
-                    var back = UpdatePaths.SafeJoin(backupDir, real.File.Install)!;
+                    var back = UpdatePaths.SafeJoin(backupDir, entry.File.Install)!;
                     Directory.CreateDirectory(Path.GetDirectoryName(back)!);
-                    File.Copy(real.Dst, back, true);
+                    File.Copy(entry.Dst, back, true);
                 }
-                manifest.Files.Add(new BackupFileEntry(UpdateBackup.ToStored(real.File.Install), had, oldHash, real.File.Sha256));
+                manifest.Files.Add(new BackupFileEntry(UpdateBackup.ToStored(entry.File.Install), had, oldHash, entry.File.Sha256));
             }
             manifest.Save(backupDir);
         }
@@ -87,14 +87,14 @@ public static class PackInstaller
         var installed = new List<string>();
         try
         {
-            foreach (var real in actionable)
+            foreach (var entry in actionable)
             {
                 // 테스트용 per-file 예외 주입.
-                if (TestCopyFailure != null && TestCopyFailure.Invoke(real.Dst)) throw new IOException("주입된 복사 실패");
-                UpdateBackup.WriteFileAtomic(real.Dst, real.Bytes);
-                if (!UpdateDownloader.Sha256OfFile(real.Dst).Equals(real.File.Sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new IOException("설치 후 해시가 다릅니다: " + real.File.Install);
-                installed.Add(real.File.Install);
+                if (TestCopyFailure != null && TestCopyFailure.Invoke(entry.Dst)) throw new IOException("주입된 복사 실패");
+                UpdateBackup.WriteFileAtomic(entry.Dst, entry.Bytes);
+                if (!UpdateDownloader.Sha256OfFile(entry.Dst).Equals(entry.File.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new IOException("설치 후 해시가 다릅니다: " + entry.File.Install);
+                installed.Add(entry.File.Install);
             }
             return new PackInstallResult(true, "UPDATE_APPLIED", backupDir, installed, skipped, true);
         }
@@ -120,10 +120,10 @@ public static class PackInstaller
                 if (dst == null) { all = false; continue; }
                 if (f.HadOriginal)
                 {
-                    bool cur = true;
+                    bool needsRestore = true;
                     if (File.Exists(dst) && f.OldSha256 != null)   // 이미 원본이면 다시 쓰지 않는다
-                        cur = !UpdateDownloader.Sha256OfFile(dst).Equals(f.OldSha256, StringComparison.OrdinalIgnoreCase);
-                    if (cur)
+                        needsRestore = !UpdateDownloader.Sha256OfFile(dst).Equals(f.OldSha256, StringComparison.OrdinalIgnoreCase);
+                    if (needsRestore)
                     {
                         // SafeJoin(쓰기 루트 밖 이탈 차단) 후에만 백업 경로를 읽는다.
                         var back = UpdatePaths.SafeJoin(backupDir, f.RelativePath);

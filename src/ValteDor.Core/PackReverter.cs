@@ -101,10 +101,10 @@ public static class PackReverter
                 var dst = UpdatePaths.SafeJoin(gameFolder, plan.Earliest.RelativePath);
                 if (plan.Earliest.HadOriginal)
                 {
-                    bool cur = true;
+                    bool needsRestore = true;
                     if (File.Exists(dst) && plan.Earliest.OldSha256 != null)   // 이미 원본이면 skip
-                        cur = !UpdateDownloader.Sha256OfFile(dst!).Equals(plan.Earliest.OldSha256, StringComparison.OrdinalIgnoreCase);
-                    if (cur)
+                        needsRestore = !UpdateDownloader.Sha256OfFile(dst!).Equals(plan.Earliest.OldSha256, StringComparison.OrdinalIgnoreCase);
+                    if (needsRestore)
                     {
                         var back = UpdatePaths.SafeJoin(plan.EarliestDir, plan.Earliest.RelativePath)!;  // 선검증에서 존재·해시 확인됨
                         Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
@@ -228,10 +228,10 @@ public static class PackReverter
                 var dst = UpdatePaths.SafeJoin(gameFolder, f.RelativePath);
                 if (f.HadOriginal)
                 {
-                    bool cur = true;
+                    bool needsRestore = true;
                     if (File.Exists(dst) && f.OldSha256 != null)   // 이미 원본이면 skip
-                        cur = !UpdateDownloader.Sha256OfFile(dst!).Equals(f.OldSha256, StringComparison.OrdinalIgnoreCase);
-                    if (cur)
+                        needsRestore = !UpdateDownloader.Sha256OfFile(dst!).Equals(f.OldSha256, StringComparison.OrdinalIgnoreCase);
+                    if (needsRestore)
                     {
                         // SafeJoin(쓰기 루트 밖 이탈 차단) 후에만 백업 경로를 읽는다 — 선검증에서 존재·해시 확인됨.
                         var back = UpdatePaths.SafeJoin(backupDir, f.RelativePath)!;
