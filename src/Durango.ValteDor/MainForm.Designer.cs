@@ -34,10 +34,10 @@ partial class MainForm
         var start = new Button { Text = "화면을 터치해 주세요", Size = new Size(310, 48), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(20, 45, 34), ForeColor = Color.Ivory, TabIndex = 0 };
         start.FlatAppearance.BorderColor = Color.FromArgb(190, 191, 169);
         var layer = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(125, 0, 0, 0), Visible = false };
-        var form = new Panel { Size = new Size(430, 490), BackColor = Color.FromArgb(18, 28, 20) };
+        var panel = new Panel { Size = new Size(430, 490), BackColor = Color.FromArgb(18, 28, 20) };
         var mark = new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(380, 72), BackColor = Color.Transparent };
-        layer.Controls.Add(form); layer.Controls.Add(mark);
-        _layer = layer; _loginPanel = form; _mark = mark; _background = background;
+        layer.Controls.Add(panel); layer.Controls.Add(mark);
+        _layer = layer; _loginPanel = panel; _mark = mark; _background = background;
         var tag = new Label { Text = "로그인", Left = 24, Top = 17, Size = new Size(110, 30), TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.FromArgb(240, 205, 50), ForeColor = Color.FromArgb(28, 27, 15) };
         var close = new Button { Text = "×", Left = 369, Top = 10, Size = new Size(40, 40), FlatStyle = FlatStyle.Flat, ForeColor = Color.Ivory }; close.FlatAppearance.BorderSize = 0;
         _idBox = new TextBox { Left = 24, Top = 85, Width = 382, Text = _settings.RememberedId, BackColor = Color.FromArgb(7, 20, 14), ForeColor = Color.Ivory, TabIndex = 1 };
@@ -48,13 +48,13 @@ partial class MainForm
         _folderButton.Click += (_, _) => { using var dialog = new FolderBrowserDialog(); if (dialog.ShowDialog() == DialogResult.OK) { _folderBox.Text = dialog.SelectedPath; RefreshRevertButton(); } };
         _loginButton = new Button { Text = "로그인하고 게임 시작", Left = 24, Top = 316, Size = new Size(382, 43), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(240, 205, 50), ForeColor = Color.FromArgb(28, 27, 15), TabIndex = 6 };
         _loginButton.Click += async (_, _) => await DoLoginAsync();
-        _statusLabel = L("", 368, 30); _statusLabel.ForeColor = Color.FromArgb(239, 211, 157);
+        _statusLabel = PanelLabel("", 368, 30); _statusLabel.ForeColor = Color.FromArgb(239, 211, 157);
         _revertButton = new Button { Text = "타이틀 되돌리기", Left = 24, Top = 402, Size = new Size(190, 30), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(44, 62, 47), ForeColor = Color.Ivory, TabIndex = 7 };
         _revertButton.Click += (_, _) => DoRevert();
         _updateButton = new Button { Text = "업데이트 확인", Left = 222, Top = 402, Size = new Size(176, 30), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(44, 62, 47), ForeColor = Color.Ivory, TabIndex = 8 };
         _updateButton.Click += async (_, _) => await DoFolderUpdateAsync();
-        var notice = L("", 436, 44);
-        form.Controls.AddRange([tag, close, L("아이디", 59, 24), _idBox, L(KoreanMessages.IdHint, 114, 24), L("비밀번호", 144, 24), _pwBox, _rememberBox, L("게임 폴더", 241, 24), _folderBox, _folderButton, _loginButton, _statusLabel, _revertButton, _updateButton, notice]);
+        var notice = PanelLabel("", 436, 44);
+        panel.Controls.AddRange([tag, close, PanelLabel("아이디", 59, 24), _idBox, PanelLabel(KoreanMessages.IdHint, 114, 24), PanelLabel("비밀번호", 144, 24), _pwBox, _rememberBox, PanelLabel("게임 폴더", 241, 24), _folderBox, _folderButton, _loginButton, _statusLabel, _revertButton, _updateButton, notice]);
         StartButton = start;
         start.Click += (_, _) => ShowLogin();
         close.Click += (_, _) => { if (_loginButton.Enabled) { layer.Visible = false; start.Visible = true; BackgroundImage = title; AcceptButton = start; start.Focus(); } };
@@ -75,5 +75,5 @@ partial class MainForm
 
     private void ShowLogin() { BackgroundImage = _background; StartButton.Visible = false; _layer.Visible = true; _layer.BringToFront(); AcceptButton = _loginButton; OnLoginShown(); _idBox.Focus(); }
 
-    internal static Label L(string text, int top, int height = 24) => new() { Text = text, Left = 24, Top = top, Width = 382, Height = height, ForeColor = Color.FromArgb(211, 213, 199) };
+    internal static Label PanelLabel(string text, int top, int height = 24) => new() { Text = text, Left = 24, Top = top, Width = 382, Height = height, ForeColor = Color.FromArgb(211, 213, 199) };
 }
